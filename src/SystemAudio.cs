@@ -112,17 +112,15 @@ namespace Torrimex.Toolkit
 		}
 
 		[StructLayout(LayoutKind.Explicit,CharSet = CharSet.Auto)]
-		private struct MIXERCONTROL
+		private unsafe struct MIXERCONTROL
 		{
 			[FieldOffset(0)] public uint cbStruct;
 			[FieldOffset(4)] public uint dwControlID;
 			[FieldOffset(8)] public uint dwControlType;
 			[FieldOffset(12)] public uint fdwControl;
 			[FieldOffset(16)] public uint cMultipleItems;
-			[FieldOffset(20), MarshalAs(UnmanagedType.ByValTStr,SizeConst=MIXER_SHORT_NAME_CHARS)]
-			public string szShortName;
-			[FieldOffset(36), MarshalAs(UnmanagedType.ByValTStr,SizeConst=MIXER_LONG_NAME_CHARS)]
-			public string szName;
+			[FieldOffset(20)] public fixed byte szShortName[MIXER_SHORT_NAME_CHARS];
+			[FieldOffset(36)] public fixed byte szName[MIXER_LONG_NAME_CHARS];
 			/// <summary>
 			/// The signed and unsigned bounds share offset 100, as one union. The offsets follow 20
 			/// + 16 = 36 and 36 + 64 = 100, one byte per name character.
