@@ -188,7 +188,7 @@ namespace Torrimex.Toolkit
 		[DllImport("winmm.dll")]
 		static extern int mixerOpen(
 			ref IntPtr phmx,
-			uint pMxId,
+			uint uMxId,
 			IntPtr dwCallback,
 			IntPtr dwInstance,
 			uint fdwOpen
@@ -201,27 +201,27 @@ namespace Torrimex.Toolkit
 		static extern int mixerGetLineInfo(
 			IntPtr hmxobj,
 			ref MIXERLINE pmxl,
-			uint fdwOpen
+			uint fdwInfo
 			);
 
 		[DllImport("winmm.dll")]
 		static extern int mixerGetLineControls(
 			IntPtr hmxobj,
-			ref MIXERLINECONTROLS pmxl,
+			ref MIXERLINECONTROLS pmxlc,
 			uint fdwControls
 			);
 
 		[DllImport("winmm.dll")]
 		static extern int mixerSetControlDetails(
 			IntPtr hmxobj,
-			ref MIXERCONTROLDETAILS pmxl,
+			ref MIXERCONTROLDETAILS pmxcd,
 			uint fdwDetails
 			);
 
 		[DllImport("winmm.dll")]
 		static extern int mixerGetControlDetails(
 			IntPtr hmxobj,
-			ref MIXERCONTROLDETAILS pmxl,
+			ref MIXERCONTROLDETAILS pmxcd,
 			uint fdwDetails
 			);
 
