@@ -171,7 +171,7 @@ namespace Torrimex.Toolkit
 		/// The fixed full-scale value is used in both directions. The control's own bounds in ubus
 		/// are never read, so the percentage is only exact when the control spans 0..65535.
 		/// </summary>
-		private const float SYSTEM_AUDIO_MAX = (float)ushort.MaxValue;
+		private const float SYSTEM_AUDIO_MAX = ushort.MaxValue;
 
 		private const int MIXER_SHORT_NAME_CHARS = 16;
 		private const int MIXER_LONG_NAME_CHARS = 64;
